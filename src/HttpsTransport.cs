@@ -42,7 +42,7 @@ namespace BriveVan.Update {
                         while ((count = await input.ReadAsync(
                             buffer, 0, buffer.Length, token)) > 0) {
                             // The cap is checked before each write, so the buffer never grows past
-                            // max bytes. For max 4096, a reply over 4096 bytes throws.
+                            // max bytes.
                             if (output.Length + count > max) {
                                 throw new InvalidDataException(
                                     "Ответ сервера слишком велик.");
@@ -109,8 +109,8 @@ namespace BriveVan.Update {
                                 reported = DateTime.UtcNow;
                             }
                         }
-                        // A stream that ends early is rejected here. For size 1000 with 600
-                        // received, this throws instead of leaving a short file.
+                        // A stream that ends early is rejected here instead of passing as a
+                        // complete file.
                         if (total != size) {
                             throw new InvalidDataException(
                                 "Загрузка прервалась. Рабочая версия сохранена.");
