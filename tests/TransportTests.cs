@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using BriveVan.Update;
 using Xunit;
 
 namespace BriveVan.Update.Tests {
